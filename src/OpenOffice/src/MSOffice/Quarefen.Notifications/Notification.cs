@@ -1,0 +1,8 @@
+namespace Quarefen.Notifications.Notifications
+{
+    public abstract class Notification
+    {
+        internal abstract void Show();
+        internal abstract void Hide();
+    }
+}

@@ -1,0 +1,29 @@
+using Microsoft.Toolkit.Uwp.Notifications;
+using System;
+
+namespace Quarefen.Notifications.Notifications
+{
+    public class ToastAction
+    {
+        public ToastAction(string content, string arguments)
+        {
+            if (string.IsNullOrWhiteSpace(content))
+            {
+                throw new ArgumentNullException(nameof(content));
+            }
+            if (string.IsNullOrWhiteSpace(arguments))
+            {
+                throw new ArgumentNullException(nameof(arguments));
+            }
+
+            Content = content;
+            Arguments = arguments;
+        }
+
+        public string Content { get; private set; }
+
+        public string Arguments { get; private set; }
+
+        public ToastActivationType ActivationType { get; set; }
+    }
+}

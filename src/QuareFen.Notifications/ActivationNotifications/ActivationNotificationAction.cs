@@ -1,0 +1,10 @@
+namespace Quarefen.Notifications.ActivationNotifications
+{
+    public enum ActivationNotificationAction
+    {
+        Stop,
+        Withdraw,
+        Wait,
+        Show
+    }
+}

@@ -1,0 +1,9 @@
+namespace Quarefen.Notifications.ActivationNotifications
+{
+    public enum ActivationNotificationType
+    {
+        FileNeverOpenedNotification,
+        FileNeverSavedNotification,
+        HabitNotification
+    }
+}
