@@ -111,11 +111,11 @@ public class ModuleLauncher
             switch (activationType)
             {
                 case ActivationProcessType.TaskbarIcon:
-                    InstanceRunner.Runner.OpenModuleWithExtendLicenseDialog(lastUsedOfficeModule);
+                    MSAppNS.InstanceRunner.Runner.OpenModuleWithExtendLicenseDialog(lastUsedOfficeModule);
                     break;
 
                 case ActivationProcessType.Notification:
-                    InstanceRunner.Runner.OpenModuleWithWinbackPromoDialog(lastUsedOfficeModule);
+                    MSAppNS.InstanceRunner.Runner.OpenModuleWithWinbackPromoDialog(lastUsedOfficeModule);
                     break;
             }
         }

@@ -86,7 +86,7 @@ namespace Quarefen.Notifications.ActivationNotifications
             IGA4Analytics ga4Analytics,
             IEnumerable<string> productApps,
             ILogger logger) :
-            base(right: 28, bottom: 44)
+            base(marginRight: 28, marginBottom: 44)
         {
             this.type = type;
             this.evaluator = evaluator;
@@ -316,11 +316,11 @@ namespace Quarefen.Notifications.ActivationNotifications
             {
                 if (filePath == null)
                 {
-                    InstanceRunner.Runner.OpenModule(GetModule(null));
+                    MSAppNS.InstanceRunner.Runner.OpenModule(GetModule(null));
                 }
                 else
                 {
-                    InstanceRunner.Runner.OpenLocalFile(filePath, GetModule(filePath));
+                    MSAppNS.InstanceRunner.Runner.OpenLocalFile(filePath, GetModule(filePath));
                 }
             }
             catch (Exception exception)
@@ -350,7 +350,7 @@ namespace Quarefen.Notifications.ActivationNotifications
             TrackNotification("settings");
             try
             {
-                InstanceRunner.Runner.OpenFileMenuSettings(GetModule(activeFilePath));
+                MSAppNS.InstanceRunner.Runner.OpenFileMenuSettings(GetModule(activeFilePath));
             }
             catch (Exception exception)
             {

@@ -63,7 +63,7 @@ namespace Quarefen.Notifications
             ILogger logger,
             IGA4Analytics ga4Analytics,
             IReceivedFilesNotificationConfigProvider configProvider)
-            : base(notificationHeightWithArrow: 28, notificationWidthWithArrow: 44)
+            : base(marginBottom: 28, marginRight: 44)
         {
             watchedFolderPaths = folderPaths;
 
@@ -247,7 +247,7 @@ namespace Quarefen.Notifications
         {
             var module = GetModuleByFileType(fileExtension);
 
-            if (DeploymentTypeDetector.DeploymentType == DeploymentType.Store && installationChecker.IsMobiProductInstalled(module) is false)
+            if (DeploymentTypeDetector.DeploymentType == DeploymentType.MicrosoftStore && installationChecker.IsMobiProductInstalled(module) is false)
             {
                 if (module == Modules.PDF)
                 {

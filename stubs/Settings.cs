@@ -1,0 +1,153 @@
+// Stand-in for the suite's shared settings (OfficeSuite.Settings): each settings interface is kept in a JSON
+// file of its own in the settings folder; a write tells the subscribers of that interface which values changed.
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+using System.Threading;
+using MSAppNS.Settings;
+using QuareFen.Configuration.LocalStorageSettings;
+
+namespace OfficeSuite.Settings
+{
+    public interface ISharedSettingsRepository
+    {
+        T Read<T>() where T : class;
+
+        void ReadWriteAtomic<T>(Action<T> readWrite) where T : class;
+
+        IDisposable SubscribeForNotifications<T>(Action<IEnumerable<string>> propertiesChanged, SynchronizationContext synchronizationContext = null) where T : class;
+    }
+
+    /// <summary>The writes whose lambda names no settings interface: the properties it sets tell which one.</summary>
+    public static class SharedSettingsRepositoryExtensions
+    {
+        public static void ReadWriteAtomic(this ISharedSettingsRepository repository, Action<ISubscriptionNotificationSettings> readWrite) => repository.ReadWriteAtomic<ISubscriptionNotificationSettings>(readWrite);
+
+        public static void ReadWriteAtomic(this ISharedSettingsRepository repository, Action<ICustomPromoNotificationSettings> readWrite) => repository.ReadWriteAtomic<ICustomPromoNotificationSettings>(readWrite);
+
+        public static void ReadWriteAtomic(this ISharedSettingsRepository repository, Action<IActivationProcessSettings> readWrite) => repository.ReadWriteAtomic<IActivationProcessSettings>(readWrite);
+    }
+
+    public sealed class SharedSettingsRepository : ISharedSettingsRepository
+    {
+        private readonly string directory;
+        private readonly List<(Type Type, Action<IEnumerable<string>> Handler, SynchronizationContext Context)> subscriptions = new();
+
+        public SharedSettingsRepository(string directory)
+        {
+            this.directory = directory;
+        }
+
+        public T Read<T>() where T : class
+        {
+            lock (subscriptions)
+            {
+                return SettingsProxy.Create<T>(Load(typeof(T)));
+            }
+        }
+
+        public void ReadWriteAtomic<T>(Action<T> readWrite) where T : class
+        {
+            string[] changed;
+            (Type Type, Action<IEnumerable<string>> Handler, SynchronizationContext Context)[] subscribers;
+            lock (subscriptions)
+            {
+                var values = Load(typeof(T));
+                var before = new Dictionary<string, object>(values);
+                readWrite(SettingsProxy.Create<T>(values));
+
+                changed = values.Where(value => !before.TryGetValue(value.Key, out var old) || !Equals(old, value.Value)).Select(value => value.Key).ToArray();
+                if (changed.Length == 0)
+                {
+                    return;
+                }
+
+                Directory.CreateDirectory(directory);
+                File.WriteAllText(GetPath(typeof(T)), JsonSerializer.Serialize(values));
+                subscribers = subscriptions.Where(subscription => subscription.Type == typeof(T)).ToArray();
+            }
+
+            foreach (var (_, handler, context) in subscribers)
+            {
+                if (context == null)
+                {
+                    handler(changed);
+                }
+                else
+                {
+                    context.Post(_ => handler(changed), null);
+                }
+            }
+        }
+
+        public IDisposable SubscribeForNotifications<T>(Action<IEnumerable<string>> propertiesChanged, SynchronizationContext synchronizationContext = null) where T : class
+        {
+            var subscription = (typeof(T), propertiesChanged, synchronizationContext);
+            lock (subscriptions)
+            {
+                subscriptions.Add(subscription);
+            }
+
+            return new Unsubscriber(() =>
+            {
+                lock (subscriptions)
+                {
+                    subscriptions.Remove(subscription);
+                }
+            });
+        }
+
+        private string GetPath(Type settingsType) => Path.Combine(directory, settingsType.FullName + ".json");
+
+        private Dictionary<string, object> Load(Type settingsType)
+        {
+            var values = new Dictionary<string, object>();
+            var path = GetPath(settingsType);
+            var stored = File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path)) : new();
+
+            foreach (var property in settingsType.GetProperties())
+            {
+                values[property.Name] = stored.TryGetValue(property.Name, out var value)
+                    ? value.Deserialize(property.PropertyType)
+                    : property.GetCustomAttribute<DefaultValueAttribute>()?.Value
+                        ?? (property.PropertyType.IsValueType ? Activator.CreateInstance(property.PropertyType) : null);
+            }
+
+            return values;
+        }
+
+        private sealed class Unsubscriber(Action unsubscribe) : IDisposable
+        {
+            public void Dispose() => unsubscribe();
+        }
+    }
+
+    /// <summary>Implements a settings interface over a dictionary of its values.</summary>
+    public class SettingsProxy : DispatchProxy
+    {
+        private Dictionary<string, object> values;
+
+        internal static T Create<T>(Dictionary<string, object> values) where T : class
+        {
+            var proxy = DispatchProxy.Create<T, SettingsProxy>();
+            ((SettingsProxy)(object)proxy).values = values;
+            return proxy;
+        }
+
+        protected override object Invoke(MethodInfo targetMethod, object[] args)
+        {
+            var name = targetMethod.Name.Substring("get_".Length);
+            if (targetMethod.Name.StartsWith("set_"))
+            {
+                values[name] = args[0];
+                return null;
+            }
+
+            return values[name];
+        }
+    }
+}
