@@ -22,15 +22,7 @@ namespace QuareFen.Diagnostics
 
         public bool IsAlreadyRunning() => !isFirstInstance;
 
-        public void Dispose()
-        {
-            if (isFirstInstance)
-            {
-                mutex.ReleaseMutex();
-            }
-
-            mutex.Dispose();
-        }
+        public void Dispose() => mutex.Dispose();
     }
 
     /// <summary>The suite's record of its running processes; the notifier only asks for it.</summary>

@@ -48,7 +48,7 @@ namespace MSAppNS
 
         public static TimeSpan ReceivedFilesNotificationDismissTime => TimeSpan.FromSeconds(15);
 
-        public static int PromotionsVersion { get; set; }
+        public static int PromotionsVersion { get; set; } = 1;
 
         /// <summary>The XML file the promotions service serves its promotions from.</summary>
         public static string ServedPromotionsFile { get; set; } = Path.Combine(PathConstants.AppDataDirectory, "ServedPromotions.xml");

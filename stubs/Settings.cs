@@ -1,5 +1,6 @@
 // Stand-in for the suite's shared settings (OfficeSuite.Settings): each settings interface is kept in a JSON
-// file of its own in the settings folder; a write tells the subscribers of that interface which values changed.
+// file of its own in the settings folder; a write, the program's or another app's, tells the subscribers of
+// that interface which values changed.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -35,11 +36,20 @@ namespace OfficeSuite.Settings
     public sealed class SharedSettingsRepository : ISharedSettingsRepository
     {
         private readonly string directory;
+        private readonly FileSystemWatcher watcher;
         private readonly List<(Type Type, Action<IEnumerable<string>> Handler, SynchronizationContext Context)> subscriptions = new();
+        private readonly Dictionary<Type, Dictionary<string, object>> notifiedValues = new();
 
         public SharedSettingsRepository(string directory)
         {
             this.directory = directory;
+            Directory.CreateDirectory(directory);
+
+            // The suite's apps write the same files: their writes are told to the subscribers too.
+            watcher = new FileSystemWatcher(directory, "*.json") { NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName };
+            watcher.Changed += (_, e) => NotifyChanges(e.Name);
+            watcher.Renamed += (_, e) => NotifyChanges(e.Name);
+            watcher.EnableRaisingEvents = true;
         }
 
         public T Read<T>() where T : class
@@ -52,23 +62,70 @@ namespace OfficeSuite.Settings
 
         public void ReadWriteAtomic<T>(Action<T> readWrite) where T : class
         {
+            lock (subscriptions)
+            {
+                var values = Load(typeof(T));
+                readWrite(SettingsProxy.Create<T>(values));
+
+                var temporaryPath = GetPath(typeof(T)) + ".tmp";
+                File.WriteAllText(temporaryPath, JsonSerializer.Serialize(values));
+                File.Move(temporaryPath, GetPath(typeof(T)), overwrite: true);
+            }
+
+            NotifyChanges(Path.GetFileName(GetPath(typeof(T))));
+        }
+
+        public IDisposable SubscribeForNotifications<T>(Action<IEnumerable<string>> propertiesChanged, SynchronizationContext synchronizationContext = null) where T : class
+        {
+            var subscription = (typeof(T), propertiesChanged, synchronizationContext);
+            lock (subscriptions)
+            {
+                subscriptions.Add(subscription);
+                notifiedValues.TryAdd(typeof(T), Load(typeof(T)));
+            }
+
+            return new Unsubscriber(() =>
+            {
+                lock (subscriptions)
+                {
+                    subscriptions.Remove(subscription);
+                }
+            });
+        }
+
+        private string GetPath(Type settingsType) => Path.Combine(directory, settingsType.FullName + ".json");
+
+        /// <summary>Tells the subscribers of the settings in the file which of its values changed since they were told last.</summary>
+        private void NotifyChanges(string fileName)
+        {
             string[] changed;
             (Type Type, Action<IEnumerable<string>> Handler, SynchronizationContext Context)[] subscribers;
             lock (subscriptions)
             {
-                var values = Load(typeof(T));
-                var before = new Dictionary<string, object>(values);
-                readWrite(SettingsProxy.Create<T>(values));
-
-                changed = values.Where(value => !before.TryGetValue(value.Key, out var old) || !Equals(old, value.Value)).Select(value => value.Key).ToArray();
-                if (changed.Length == 0)
+                var type = notifiedValues.Keys.FirstOrDefault(settingsType => Path.GetFileName(GetPath(settingsType)) == fileName);
+                if (type == null)
                 {
                     return;
                 }
 
-                Directory.CreateDirectory(directory);
-                File.WriteAllText(GetPath(typeof(T)), JsonSerializer.Serialize(values));
-                subscribers = subscriptions.Where(subscription => subscription.Type == typeof(T)).ToArray();
+                Dictionary<string, object> values;
+                try
+                {
+                    values = Load(type);
+                }
+                catch (Exception e) when (e is IOException or JsonException)
+                {
+                    return; // still being written: its next event tells
+                }
+
+                changed = values.Keys.Where(name => !Equals(notifiedValues[type][name], values[name])).ToArray();
+                notifiedValues[type] = values;
+                subscribers = subscriptions.Where(subscription => subscription.Type == type).ToArray();
+            }
+
+            if (changed.Length == 0)
+            {
+                return;
             }
 
             foreach (var (_, handler, context) in subscribers)
@@ -83,25 +140,6 @@ namespace OfficeSuite.Settings
                 }
             }
         }
-
-        public IDisposable SubscribeForNotifications<T>(Action<IEnumerable<string>> propertiesChanged, SynchronizationContext synchronizationContext = null) where T : class
-        {
-            var subscription = (typeof(T), propertiesChanged, synchronizationContext);
-            lock (subscriptions)
-            {
-                subscriptions.Add(subscription);
-            }
-
-            return new Unsubscriber(() =>
-            {
-                lock (subscriptions)
-                {
-                    subscriptions.Remove(subscription);
-                }
-            });
-        }
-
-        private string GetPath(Type settingsType) => Path.Combine(directory, settingsType.FullName + ".json");
 
         private Dictionary<string, object> Load(Type settingsType)
         {
