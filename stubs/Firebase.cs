@@ -5,7 +5,6 @@ using System;
 using Firebase.Cloud.Messaging.Base;
 using Firebase.Cloud.Messaging.Components.GcmDriver;
 using log4net;
-using MSAppNS;
 using MSAppNS.MSConnect;
 using QuareFen.Core.Contracts.Interfaces;
 

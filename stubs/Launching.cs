@@ -1,6 +1,7 @@
 // Stand-in for the suite's launcher and install check (MSAppNS.InstanceRunner, MSAppNS.Installations,
 // MSAppNS.Utils, QuareFen.Platform): the suite's apps are other programs, started by their executable with
-// the file or the dialog to open as the argument; an app is installed when its installer's registry key is there.
+// the file or the dialog to open as the argument; an app is installed when its installer's registry key is there;
+// the deployment type and the Windows version.
 using System;
 using System.Diagnostics;
 using Microsoft.Win32;
@@ -50,6 +51,11 @@ namespace MSAppNS.Utils
         public AppProtocolLauncher(ILogger logger)
         {
         }
+    }
+
+    public static class Windows10Detector
+    {
+        public static bool IsWindows10OrHigher() => OperatingSystem.IsWindowsVersionAtLeast(10);
     }
 
     public static class DateTimeExtensions

@@ -1,5 +1,5 @@
-// Stand-in for the suite's application library (MSAppNS): the program's configuration and paths, its
-// version and the Windows version check.
+// Stand-in for the suite's application library (MSAppNS, QuareFen.Configuration.Installer): the program's
+// configuration, paths and version, and the installers' data.
 using System;
 using System.IO;
 using System.Reflection;
@@ -84,10 +84,5 @@ namespace MSAppNS
     public static class ApplicationUtils
     {
         public static Version GetCurrentApplicationVersion() => Assembly.GetEntryAssembly().GetName().Version;
-    }
-
-    public static class Windows10Detector
-    {
-        public static bool IsWindows10OrHigher() => OperatingSystem.IsWindowsVersionAtLeast(10);
     }
 }
