@@ -17,10 +17,12 @@ public class ActivationNotificationEvaluatorTests
     private const ActivationNotificationType NeverSaved = ActivationNotificationType.FileNeverSavedNotification;
     private const ActivationNotificationType Habit = ActivationNotificationType.HabitNotification;
 
+    private static readonly SharedSettingsRepository Settings = new(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+
     /// <summary>Signals tracked for ten days: launched five days ago, closed four days ago, a document opened and never saved.</summary>
     private static IActivationNotificationSettings DueSettings()
     {
-        var settings = new SharedSettingsRepository(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).Read<IActivationNotificationSettings>();
+        var settings = Settings.Read<IActivationNotificationSettings>();
         settings.TrackingStartedUtc = Now.AddDays(-10);
         settings.LastAppLaunchedUtc = Now.AddDays(-5);
         settings.LastAppClosedUtc = Now.AddDays(-4);

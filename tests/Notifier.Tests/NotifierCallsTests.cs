@@ -66,7 +66,7 @@ public class NotifierCallsTests
 
         var activation = settings.Read<IActivationProcessSettings>();
         Assert.Equal(ActivationProcessType.Notification, activation.ActivationType);
-        Assert.Equal(runningApp, Process.GetProcessById(activation.ActivatedProcessId).ProcessName);
+        Assert.Contains(activation.ActivatedProcessId, Array.ConvertAll(Process.GetProcessesByName(runningApp), process => process.Id));
     }
 
     [Fact]
