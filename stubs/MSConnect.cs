@@ -99,24 +99,8 @@ namespace MSAppNS.MSConnect
     using QuareFen.MSConnect;
 
     /// <summary>Sends the push token to the account server; plain, it holds the API it is given.</summary>
-    public sealed class GCMTokenSender
-    {
-        public GCMTokenSender(MSConnectApi api)
-        {
-            Api = api;
-        }
-
-        public MSConnectApi Api { get; }
-    }
+    public sealed record GCMTokenSender(MSConnectApi Api);
 
     /// <summary>Sends the web push subscription to the account server; plain, it holds the API it is given.</summary>
-    public sealed class WebPushInfoSender
-    {
-        public WebPushInfoSender(MSConnectApi api)
-        {
-            Api = api;
-        }
-
-        public MSConnectApi Api { get; }
-    }
+    public sealed record WebPushInfoSender(MSConnectApi Api);
 }

@@ -126,24 +126,8 @@ namespace QuareFen.Firebase.Storage.Migrations
 
 namespace QuareFen.Firebase.Storage
 {
-    public sealed class GcmDbContextFactory
-    {
-        public GcmDbContextFactory(string connectionString)
-        {
-            ConnectionString = connectionString;
-        }
-
-        public string ConnectionString { get; }
-    }
+    public sealed record GcmDbContextFactory(string ConnectionString);
 
     /// <summary>The push client's store; plain, it holds what it is given.</summary>
-    public sealed class GCMStore
-    {
-        public GCMStore(GcmDbContextFactory contextFactory, global::Firebase.Cloud.Messaging.IFirebaseLog log)
-        {
-            ContextFactory = contextFactory;
-        }
-
-        public GcmDbContextFactory ContextFactory { get; }
-    }
+    public sealed record GCMStore(GcmDbContextFactory ContextFactory, global::Firebase.Cloud.Messaging.IFirebaseLog Log);
 }
