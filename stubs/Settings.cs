@@ -1,6 +1,7 @@
 // Stand-in for the suite's shared settings (OfficeSuite.Settings): each settings interface is kept in a JSON
-// file of its own in the settings folder; a write, the program's or another app's, tells the subscribers of
-// that interface which values changed.
+// file of its own in the settings folder; each write, the program's or another app's, that moves the file's last
+// write time forward is told once to the subscribers of that interface, with the values that changed, or all
+// of its values when it repeats them.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -39,6 +40,7 @@ namespace OfficeSuite.Settings
         private readonly FileSystemWatcher watcher;
         private readonly List<(Type Type, Action<IEnumerable<string>> Handler, SynchronizationContext Context)> subscriptions = new();
         private readonly Dictionary<Type, Dictionary<string, object>> notifiedValues = new();
+        private readonly Dictionary<Type, DateTime> notifiedWriteTimes = new();
 
         public SharedSettingsRepository(string directory)
         {
@@ -81,7 +83,10 @@ namespace OfficeSuite.Settings
             lock (subscriptions)
             {
                 subscriptions.Add(subscription);
-                notifiedValues.TryAdd(typeof(T), Load(typeof(T)));
+                if (notifiedValues.TryAdd(typeof(T), Load(typeof(T))))
+                {
+                    notifiedWriteTimes[typeof(T)] = File.GetLastWriteTimeUtc(GetPath(typeof(T)));
+                }
             }
 
             return new Unsubscriber(() =>
@@ -95,7 +100,7 @@ namespace OfficeSuite.Settings
 
         private string GetPath(Type settingsType) => Path.Combine(directory, settingsType.FullName + ".json");
 
-        /// <summary>Tells the subscribers of the settings in the file which of its values changed since they were told last.</summary>
+        /// <summary>Tells the subscribers of the settings in the file of a write after the one they were told last.</summary>
         private void NotifyChanges(string fileName)
         {
             string[] changed;
@@ -104,6 +109,12 @@ namespace OfficeSuite.Settings
             {
                 var type = notifiedValues.Keys.FirstOrDefault(settingsType => Path.GetFileName(GetPath(settingsType)) == fileName);
                 if (type == null)
+                {
+                    return;
+                }
+
+                var writeTime = File.GetLastWriteTimeUtc(GetPath(type));
+                if (writeTime <= notifiedWriteTimes[type])
                 {
                     return;
                 }
@@ -119,13 +130,14 @@ namespace OfficeSuite.Settings
                 }
 
                 changed = values.Keys.Where(name => !Equals(notifiedValues[type][name], values[name])).ToArray();
-                notifiedValues[type] = values;
-                subscribers = subscriptions.Where(subscription => subscription.Type == type).ToArray();
-            }
+                if (changed.Length == 0)
+                {
+                    changed = values.Keys.ToArray();
+                }
 
-            if (changed.Length == 0)
-            {
-                return;
+                notifiedValues[type] = values;
+                notifiedWriteTimes[type] = writeTime;
+                subscribers = subscriptions.Where(subscription => subscription.Type == type).ToArray();
             }
 
             foreach (var (_, handler, context) in subscribers)
