@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using MSAppNS;
 using MSAppNS.AppMode;
 using MSAppNS.Promotions;
@@ -11,6 +12,7 @@ using Quarefen.Notifications.Promotions;
 using QuareFen.Core.Contracts.Interfaces;
 using QuareFen.MSConnect;
 using QuareFen.Telemetry.SentryIO;
+using Timer = System.Timers.Timer;
 
 namespace Notifier.Tests;
 
@@ -91,6 +93,31 @@ public class PromotionsManagerTests
         Assert.Equal(1, manager.Retries);
         Assert.Equal(1, settingsService.LastKnownMSConnectPromotionsVersion);
         Assert.Equal(0, downloadedEvents);
+    }
+
+    [Fact]
+    public void PromotionsForLaterAreShownFromTheEarliestActivationWithinTheTimersLongestInterval()
+    {
+        Directory.CreateDirectory(PathConstants.PromotionsDirectory);
+        var laterPromotions = new PromotionsXmlSerializer(Path.Combine(directory, "Later.xml"), msConnectService);
+        var presenter = new PromotionsPresenter(new Quarefen.Notifications.Notifications.PromotionNotificationFactory("/Assets/NotificationIcon.png", msConnectService),
+            laterPromotions, ["Documents"], new SharedSettingsRepository(Path.Combine(directory, "Settings")), new GA4Analytics(), new ApplicationMode());
+
+        double ScheduledDays(params int[] daysAhead)
+        {
+            laterPromotions.Modify(promotions =>
+            {
+                promotions.Clear();
+                promotions.AddRange(Array.ConvertAll(daysAhead, days => new Promotion { Id = $"in {days} days", ActiveFromUtc = DateTime.UtcNow.AddDays(days) }));
+            });
+            presenter.PresentPromotions();
+            var timer = (Timer)typeof(PromotionsPresenter).GetField("_presenterTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(presenter);
+            timer.Dispose();
+            return TimeSpan.FromMilliseconds(timer.Interval).TotalDays;
+        }
+
+        Assert.Equal(2, ScheduledDays(5, 2), precision: 2);
+        Assert.Equal(TimeSpan.FromMilliseconds(int.MaxValue).TotalDays, ScheduledDays(30), precision: 2); // past its longest interval the timer shows none and starts again
     }
 }
 

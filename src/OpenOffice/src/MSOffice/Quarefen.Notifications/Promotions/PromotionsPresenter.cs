@@ -150,17 +150,18 @@ namespace Quarefen.Notifications.Promotions
 
         private void StartTimerForLaterDisplay(IEnumerable<Promotion> promotionsForLaterDisplay)
         {
-            var lastInList = promotionsForLaterDisplay?.OrderByDescending(promo => promo.ActiveFromUtc)?.FirstOrDefault();
+            var firstInList = promotionsForLaterDisplay?.OrderBy(promo => promo.ActiveFromUtc)?.FirstOrDefault();
 
-            if (lastInList != null)
+            if (firstInList != null)
             {
                 var now = DateTime.Now;
 
-                var actFromLocal = lastInList.ActiveFromUtc.ToLocalTime();
+                var actFromLocal = firstInList.ActiveFromUtc.ToLocalTime();
 
                 if (actFromLocal >= now)
                 {
-                    double interval = (actFromLocal - now).TotalMilliseconds;
+                    // the timer's longest interval; when it ends first, PresentPromotions schedules again
+                    double interval = Math.Min((actFromLocal - now).TotalMilliseconds, int.MaxValue);
 
                     StartTimer(interval);
                 }
