@@ -229,7 +229,7 @@ namespace Quarefen.Notifications.ActivationNotifications
 
                 var directoryPath = Path.GetDirectoryName(notification.FullPath);
                 
-                int index = directoryPath.LastIndexOf("\\");
+                int index = Math.Max(directoryPath.LastIndexOf("\\"), 0);
                 notification.DirectoryPath = directoryPath.Substring (0, index);
                 notification.LastFolderPartOfDirectoryPath = directoryPath.Substring(index);
             }

@@ -9,9 +9,9 @@ namespace Quarefen.Notifications
     {
         internal static async Task<string> AddAccountToken(string url, IMSConnectService msConnectService)
         {
-            bool hasParams = url.Contains("/?");
+            bool hasParams = url.Contains('?');
             string accountToken = await msConnectService.GetExchangeCodeParameters();
-            return hasParams ? url + "&" + accountToken : url + "/?" + accountToken;
+            return hasParams ? url + "&" + accountToken : url.TrimEnd('/') + "/?" + accountToken;
         }
     }
 }

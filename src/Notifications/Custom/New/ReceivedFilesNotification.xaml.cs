@@ -60,8 +60,8 @@ namespace Quarefen.Notifications
             {
                 receivedFilesNotification.Extension = Path.GetExtension(receivedFilesNotification.FullPath);
                 receivedFilesNotification.FileName = Path.GetFileNameWithoutExtension(receivedFilesNotification.FullPath);
-                string dirPath = Path.GetDirectoryName(receivedFilesNotification.FullPath);
-                var lastLetter = dirPath.LastIndexOf(@"\");
+                string dirPath = Path.GetDirectoryName(receivedFilesNotification.FullPath) ?? string.Empty;
+                var lastLetter = Math.Max(dirPath.LastIndexOf(@"\"), 0);
                 receivedFilesNotification.DirectoryPath = dirPath.Substring(0, lastLetter);
                 receivedFilesNotification.LastFolderPartOfDirectoryPath = dirPath.Substring(lastLetter);
             }

@@ -38,7 +38,7 @@ namespace Quarefen.Notifications
         // AbstractProductLauncher keeps strings between apps with hardcoded strings
         private IEnumerable<string> productApps;
         private ISharedSettingsRepository sharedSettingsRepository;
-        private DateTime timeOfCreationUtc;
+        private readonly Dictionary<string, DateTime> timeOfCreationUtc = new();
 
         public CustomPromotionNotificationService(IEnumerable<string> productApps, ISharedSettingsRepository settingsRepository, IGA4Analytics ga4Analytics,
             GA4UserFlowData userFlowData, double marginBottom = 16, double marginRight = 20)
@@ -62,7 +62,7 @@ namespace Quarefen.Notifications
             {
                 base.ShowNotification(notification);
                 activeNotifications.Add(notification);
-                timeOfCreationUtc = DateTime.UtcNow;
+                timeOfCreationUtc[id] = DateTime.UtcNow;
                 ga4Analytics.TrackPremiumHintShown(userFlowData);
             }
         }
@@ -118,7 +118,7 @@ namespace Quarefen.Notifications
             {
                 IEnumerable<DiagnosticProcess> runningOSProducts = AppActivationChecker.GetRunningOfficeSuiteApps(this.productApps);
                 
-                ga4Analytics.TrackPremiumHintClicked(userFlowData, timeOfCreationUtc.SinceUtcNow());
+                ga4Analytics.TrackPremiumHintClicked(userFlowData, timeOfCreationUtc[id].SinceUtcNow());
 
                 if (runningOSProducts.Count() == 0)
                 {

@@ -400,6 +400,7 @@ namespace Quarefen.Notifications
                     this.isUpdatingCache = false;
                 }
 
+                this.filePathsCache.IntersectWith(filesOnDisk); // a deleted file is new again when it comes back
                 var newFiles = filesOnDisk.Except(this.filePathsCache).ToList();
 
                 if (newFiles.Count != 0)

@@ -26,6 +26,7 @@ namespace Quarefen.Notifications.Promotions
         private PromotionsXmlSerializer _promotionsSerializer;
         private readonly PromotionsSynchronizer _promotionsSynchronizer;
         private DateTime _lastDownloadTime;
+        private volatile bool _isStopped;
         public event EventHandler NewPromotionsDownloaded;
 
         public PromotionsPeriodicDownloader(PromotionsXmlSerializer promotionsSerializer, double pollIntervalMs, IMSConnectService msConnectService)
@@ -46,9 +47,10 @@ namespace Quarefen.Notifications.Promotions
         {
             // If the promotions didn't meet the poll interval they will be downloaded afterwards
             // If the issue is consistant, it should not stop promo notification logic from executing
+            _isStopped = false;
             if (ShouldDownloadPromotions())
             {
-                DownloadPromotionsAsync().ContinueWith(task => StartTimer(_timerIntervalMs));
+                DownloadPromotionsAsync().ContinueWith(task => { if (!_isStopped) StartTimer(_timerIntervalMs); });
             }
             else
             {
@@ -58,6 +60,7 @@ namespace Quarefen.Notifications.Promotions
 
         public void Stop()
         {
+            _isStopped = true;
             _promotionsPollTimer?.Stop();
             _promotionsPollTimer?.Dispose();
         }

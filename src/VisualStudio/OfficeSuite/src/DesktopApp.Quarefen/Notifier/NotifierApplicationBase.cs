@@ -122,9 +122,9 @@ public abstract class NotifierApplicationBase : Application
             CultureSelector cultureSelector = new CultureSelector(uiLanguageStore, uiLanguageDefinitions, appResourcesProvider, logger, this.telemetry);
             var uiLanguage = cultureSelector.Select();
             var langCodeMSConnect = msConnectLanguageProvider.GetLanguageOrDefault(uiLanguage);
+            this.ga4Analytics = ServiceLocator.Current.GetInstance<IGA4Analytics>();
             msConnectService.InitAsync(langCodeMSConnect);
 
-            this.ga4Analytics = ServiceLocator.Current.GetInstance<IGA4Analytics>();
             this.applicationMode = ServiceLocator.Current.GetInstance<IApplicationMode>();
 
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
