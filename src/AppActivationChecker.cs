@@ -9,7 +9,7 @@ namespace Quarefen.Notifications
     {
         public static Process GetAppToActivate(IEnumerable<Process> runningApps, string defaultApp)
         {
-            var maximizedApps = GetAppsWithMaximazedWindow(runningApps);
+            var maximizedApps = GetAppsWithMaximizedWindow(runningApps);
             Process? appToActivate = null;
 
             if(maximizedApps.Count > 0)
@@ -25,7 +25,7 @@ namespace Quarefen.Notifications
             return appToActivate;
         }
 
-        public static List<Process> GetAppsWithMaximazedWindow(IEnumerable<Process> runningApps)
+        public static List<Process> GetAppsWithMaximizedWindow(IEnumerable<Process> runningApps)
         {
             var maximizedApps = new List<Process>();
             foreach (Process app in runningApps)

@@ -15,7 +15,6 @@ using QuareFen.Logging;
 using MSAppNS.InstanceRunner;
 using QuareFen.Telemetry;
 using Prism.Commands;
-using DiagnosticProcess = System.Diagnostics.Process;
 using QuareFen.Windows;
 using Application = System.Windows.Application;
 using OfficeSuite.Settings;
@@ -116,7 +115,7 @@ namespace Quarefen.Notifications
 
             if (notification != null)
             {
-                IEnumerable<DiagnosticProcess> runningOSProducts = AppActivationChecker.GetRunningOfficeSuiteApps(this.productApps);
+                IEnumerable<Process> runningOSProducts = AppActivationChecker.GetRunningOfficeSuiteApps(this.productApps);
                 
                 ga4Analytics.TrackPremiumHintClicked(userFlowData, timeOfCreationUtc[id].SinceUtcNow());
 
@@ -132,7 +131,7 @@ namespace Quarefen.Notifications
                 }
                 else
                 {
-                    DiagnosticProcess appToActivate = AppActivationChecker.GetAppToActivate(runningOSProducts, notification.ActionUrl!);
+                    Process appToActivate = AppActivationChecker.GetAppToActivate(runningOSProducts, notification.ActionUrl!);
 
                     // If the FileCommander is running pass to FileCommander so it will load a correct skin.
                     sharedSettingsRepository.ReadWriteAtomic(customPromoNotificationSettings =>

@@ -261,17 +261,17 @@ public abstract class NotifierApplicationBase : Application
         }
     }
 
-    private async void GeneralOfficeSettings_PropertiesChanged(IEnumerable<string> properyNames)
+    private async void GeneralOfficeSettings_PropertiesChanged(IEnumerable<string> propertyNames)
     {
-        if (properyNames.Any(p => p == nameof(MSAppNS.Settings.IGeneralOfficeSettings.ReceiveNotificationForDownloadedFiles)))
+        if (propertyNames.Any(p => p == nameof(MSAppNS.Settings.IGeneralOfficeSettings.ReceiveNotificationForDownloadedFiles)))
         {
-            var receiveNotificationForDownloordedFilesEnabled = GetReceiveNotificationForDownloadedFiles() && watchedFolders.Count > 0;
+            var receiveNotificationForDownloadedFilesEnabled = GetReceiveNotificationForDownloadedFiles() && watchedFolders.Count > 0;
 
-            if (receiveNotificationForDownloordedFilesEnabled && receivedFilesNotificationService is null)
+            if (receiveNotificationForDownloadedFilesEnabled && receivedFilesNotificationService is null)
             {
                 await TryStartReceivedFilesNotificationService();
             }
-            else if (!receiveNotificationForDownloordedFilesEnabled)
+            else if (!receiveNotificationForDownloadedFilesEnabled)
             {
                 receivedFilesNotificationService?.Stop();
                 receivedFilesNotificationService = null;
@@ -368,8 +368,8 @@ public abstract class NotifierApplicationBase : Application
 
     private void MsConnectInitFinished(object? sender, EventArgs e)
     {
-        var msiConnectService = ServiceLocator.Current.GetInstance<IMSConnectService>();
-        StartPromotionsIfAllowed(msiConnectService);
+        var msConnectService = ServiceLocator.Current.GetInstance<IMSConnectService>();
+        StartPromotionsIfAllowed(msConnectService);
         Dispatcher.BeginInvoke(SetupActivationNotifications);
 
         try
@@ -379,7 +379,7 @@ public abstract class NotifierApplicationBase : Application
             var dispatcher = ServiceLocator.Current.GetService<IDispatcher>();
             var firebaseLoggerFactory = ServiceLocator.Current.GetService<FirebaseLoggerFactory>();
             
-            firebaseNotifications = new(logger, dispatcher, fireBaseConfigProvider, firebaseLoggerFactory, msiConnectService, sharedSettingsRepository);
+            firebaseNotifications = new(logger, dispatcher, fireBaseConfigProvider, firebaseLoggerFactory, msConnectService, sharedSettingsRepository);
             firebaseNotifications.Setup();
         }
         catch (Exception ex)

@@ -61,9 +61,9 @@ namespace Quarefen.Notifications
                 receivedFilesNotification.Extension = Path.GetExtension(receivedFilesNotification.FullPath);
                 receivedFilesNotification.FileName = Path.GetFileNameWithoutExtension(receivedFilesNotification.FullPath);
                 string dirPath = Path.GetDirectoryName(receivedFilesNotification.FullPath) ?? string.Empty;
-                var lastLetter = Math.Max(dirPath.LastIndexOf(@"\"), 0);
-                receivedFilesNotification.DirectoryPath = dirPath.Substring(0, lastLetter);
-                receivedFilesNotification.LastFolderPartOfDirectoryPath = dirPath.Substring(lastLetter);
+                var lastSeparatorIndex = Math.Max(dirPath.LastIndexOf(@"\"), 0);
+                receivedFilesNotification.DirectoryPath = dirPath.Substring(0, lastSeparatorIndex);
+                receivedFilesNotification.LastFolderPartOfDirectoryPath = dirPath.Substring(lastSeparatorIndex);
             }
         }
 
@@ -99,11 +99,11 @@ namespace Quarefen.Notifications
         public ReceivedFilesNotification()
         {
             AutomationProperties.SetAutomationId(this, "DownloadNotificationBanderol");
-            Style copyNotificationStyle = Application.Current.FindResource("ReceivedFilesNotificationStyle") as Style;
+            Style receivedFilesNotificationStyle = Application.Current.FindResource("ReceivedFilesNotificationStyle") as Style;
 
-            if (copyNotificationStyle != null)
+            if (receivedFilesNotificationStyle != null)
             {
-                Style = copyNotificationStyle;
+                Style = receivedFilesNotificationStyle;
             }
         }
 

@@ -561,18 +561,18 @@ namespace Quarefen.Notifications
             }
         }
 
-        private async void OpenModuleSettings(string fileName)
+        private async void OpenModuleSettings(string fullPath)
         {
-            if (string.IsNullOrEmpty(fileName) is false)
+            if (string.IsNullOrEmpty(fullPath) is false)
             {
                 try
                 {
                     if (activeNotification != null)
                     {
-                        ga4Analytics.TrackNotification("ReceivedFilesNotification", "settings", GetFolder(fileName), Path.GetExtension(fileName));
+                        ga4Analytics.TrackNotification("ReceivedFilesNotification", "settings", GetFolder(fullPath), Path.GetExtension(fullPath));
                     }
                     
-                    await HandleOpening(Path.GetExtension(fileName),
+                    await HandleOpening(Path.GetExtension(fullPath),
                         module => Runner.OpenFileMenuSettings(module));
                 }
                 catch (Exception e)

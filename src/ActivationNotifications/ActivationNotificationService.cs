@@ -16,8 +16,8 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using Timer = System.Timers.Timer;
-using ActivationTimer = System.Windows.Threading.DispatcherTimer;
 
 namespace Quarefen.Notifications.ActivationNotifications
 {
@@ -58,7 +58,7 @@ namespace Quarefen.Notifications.ActivationNotifications
         private readonly List<Modules> productModules;
         private readonly ILogger logger;
         private readonly Timer checkTimer;
-        private readonly ActivationTimer dismissTimer;
+        private readonly DispatcherTimer dismissTimer;
         private readonly ICommand openCommand;
         private readonly ICommand closeCommand;
         private readonly ICommand openSettingsCommand;
@@ -118,7 +118,7 @@ namespace Quarefen.Notifications.ActivationNotifications
             };
             checkTimer.Elapsed += CheckTimer_Elapsed;
 
-            dismissTimer = new ActivationTimer();
+            dismissTimer = new DispatcherTimer();
             dismissTimer.Tick += DismissTimer_Tick;
 
             openCommand = new DelegateCommand(OpenByUser);

@@ -96,7 +96,7 @@ namespace Quarefen.Notifications.Notifications
 
                 if (IsValidUrl(actionUrl))
                 {
-                    var withToken = await AddAcountTokenIfLogged(actionUrl, isUserLogged);
+                    var withToken = await AddAccountTokenIfLogged(actionUrl, isUserLogged);
                     TryOpenUri(withToken);
 
                     return;
@@ -118,7 +118,7 @@ namespace Quarefen.Notifications.Notifications
             }
         }
 
-        private async Task<string> AddAcountTokenIfLogged(string actionUrl, bool isLogged)
+        private async Task<string> AddAccountTokenIfLogged(string actionUrl, bool isLogged)
         {
             var resultUrl = actionUrl;
 

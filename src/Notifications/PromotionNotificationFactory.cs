@@ -32,13 +32,13 @@ namespace Quarefen.Notifications.Notifications
 
         private NotificationDetails TransformToNotificationDetails(Promotion promotion)
         {
-            var managedNsNotificationDetails = new NotificationDetails(promotion.Payload.NotificationTitle,
+            var notificationDetails = new NotificationDetails(promotion.Payload.NotificationTitle,
                 promotion.Payload.NotificationContent)
             {
                 ActionUrl = promotion.Payload?.ActionUrl
             };
 
-            return managedNsNotificationDetails;
+            return notificationDetails;
         }
 
         private ToastNotificationDetails TransformToToastNotificationDetails(Promotion promotion)

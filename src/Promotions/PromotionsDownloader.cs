@@ -45,7 +45,7 @@ public class PromotionsDownloader : IPromotionsDownloader
         if (Windows10Detector.IsWindows10OrHigher())
         {
             await DownloadPromotionsImages(result.DownloadedPromos.Where(promo => !promo.IsPresented).ToList());
-            RemoveObsoletePromoitonsImages(result.ObsoletePromos);
+            RemoveObsoletePromotionsImages(result.ObsoletePromos);
         }
 
         if (result.DownloadedPromos.Any(promotion => !promotion.IsPresented))
@@ -54,7 +54,7 @@ public class PromotionsDownloader : IPromotionsDownloader
         }
     }
 
-    private void RemoveObsoletePromoitonsImages(IEnumerable<Promotion> promotions)
+    private void RemoveObsoletePromotionsImages(IEnumerable<Promotion> promotions)
     {
         foreach (var promotion in promotions)
         {

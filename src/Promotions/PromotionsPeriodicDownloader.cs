@@ -105,7 +105,7 @@ namespace Quarefen.Notifications.Promotions
             if (Windows10Detector.IsWindows10OrHigher())
             {
                 await DownloadPromotionsImages(syncResult.DownloadedPromos.Where(promo => !promo.IsPresented).ToList());
-                RemoveObsoletePromoitonsImages(syncResult.ObsoletePromos);
+                RemoveObsoletePromotionsImages(syncResult.ObsoletePromos);
             }
 
             if (syncResult.DownloadedPromos.Any(promotion => !promotion.IsPresented))
@@ -114,7 +114,7 @@ namespace Quarefen.Notifications.Promotions
             }
         }
 
-        private void RemoveObsoletePromoitonsImages(IEnumerable<Promotion> promotions)
+        private void RemoveObsoletePromotionsImages(IEnumerable<Promotion> promotions)
         {
             foreach (var promo in promotions)
             {

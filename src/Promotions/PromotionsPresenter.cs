@@ -44,7 +44,7 @@ namespace Quarefen.Notifications.Promotions
             this.sharedSettingsRepository = sharedSettingsRepository;
             this.ga4Analytics = ga4Analytics;
 
-            _notificationFactory = notificationFactory ?? throw new ArgumentNullException("notificationCreator");
+            _notificationFactory = notificationFactory ?? throw new ArgumentNullException(nameof(notificationFactory));
             _promotionsSerializer = promotionsSerializer ?? throw new ArgumentNullException(nameof(promotionsSerializer));
 
             this.applicationMode = applicationMode;
@@ -109,16 +109,16 @@ namespace Quarefen.Notifications.Promotions
                                 source: "Custom promotion notification",
                                 triggeredBy: TriggeredBySource.Office);
 
-                            const double notificationWidth = 16;
-                            const double notificationHeight = 20;
+                            const double marginBottom = 16;
+                            const double marginRight = 20;
 
                             customPromoNotificationService = new CustomPromotionNotificationService(
                                 productApps,
                                 sharedSettingsRepository,
                                 ga4Analytics,
                                 userFlowData,
-                                notificationWidth,
-                                notificationHeight);
+                                marginBottom,
+                                marginRight);
                         }
 
                         var imagePathInLocal = Path.Combine(PathConstants.ToastImageLocalDirectory, promotion.Id);

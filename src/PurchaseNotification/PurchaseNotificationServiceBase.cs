@@ -114,7 +114,7 @@ public abstract class PurchaseNotificationServiceBase :
             }
             else
             {
-                var appsWithMaxWindow = AppActivationChecker.GetAppsWithMaximazedWindow(runningApps);
+                var appsWithMaxWindow = AppActivationChecker.GetAppsWithMaximizedWindow(runningApps);
                 Process appToActivate = null;
                 if (appsWithMaxWindow.Count > 0)
                 {

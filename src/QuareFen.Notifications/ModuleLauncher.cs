@@ -98,9 +98,9 @@ public class ModuleLauncher
         }        
     }
 
-    private void LaunchNewApp(string lastUsedModule, ActivationProcessType activationType)        
+    private void LaunchNewApp(string moduleName, ActivationProcessType activationType)        
     {
-        var lastUsedOfficeModule = new OfficeSuiteApplications().GetModule(lastUsedModule);
+        var module = new OfficeSuiteApplications().GetModule(moduleName);
 
         InstallationChecker installationChecker = new InstallationChecker(new QuarefenRegistries());
 
@@ -111,11 +111,11 @@ public class ModuleLauncher
             switch (activationType)
             {
                 case ActivationProcessType.TaskbarIcon:
-                    MSAppNS.InstanceRunner.Runner.OpenModuleWithExtendLicenseDialog(lastUsedOfficeModule);
+                    MSAppNS.InstanceRunner.Runner.OpenModuleWithExtendLicenseDialog(module);
                     break;
 
                 case ActivationProcessType.Notification:
-                    MSAppNS.InstanceRunner.Runner.OpenModuleWithWinbackPromoDialog(lastUsedOfficeModule);
+                    MSAppNS.InstanceRunner.Runner.OpenModuleWithWinbackPromoDialog(module);
                     break;
             }
         }
