@@ -33,7 +33,7 @@ using QuareFen.Wpf.Utils;
 
 namespace Quarefen.Notifications;
 
-/// <summary>The notifier: the start fills the container that <see cref="ServiceLocator"/> serves, then the base class runs the jobs.</summary>
+/// <summary>The notifier: the start fills the container that <see cref="ServiceLocator"/> serves, then the base class starts the notifications.</summary>
 public partial class App : NotifierApplicationBase
 {
     private const string ProductName = "Quarefen Office";

@@ -125,8 +125,6 @@ public abstract class NotifierApplicationBase : Application
             this.ga4Analytics = ServiceLocator.Current.GetInstance<IGA4Analytics>();
             msConnectService.InitAsync(langCodeMSConnect);
 
-            this.applicationMode = ServiceLocator.Current.GetInstance<IApplicationMode>();
-
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             Exit += App_Exit;
 
@@ -405,8 +403,7 @@ public abstract class NotifierApplicationBase : Application
     private bool IsAsusPartner()
     {
         var partnerProvider = ServiceLocator.Current.GetInstance<IPartnerProvider>();
-        var isPartnerAsus = partnerProvider.TryProvide(out PartnerName partnerName) && partnerName == PartnerName.Asus;
-        return isPartnerAsus;
+        return partnerProvider.TryProvide(out PartnerName partnerName) && partnerName == PartnerName.Asus;
     }
 
     private void StartPromotionsIfAllowed(IMSConnectService msConnectService)

@@ -15,7 +15,7 @@ namespace Quarefen.Notifications
             set => SetValue(FullPathProperty, value);
         }
 
-        public new string Extension
+        public string Extension
         {
             get => (string)GetValue(ExtensionProperty);
             private set => SetValue(ExtensionPropertyKey, value);
@@ -33,7 +33,7 @@ namespace Quarefen.Notifications
             set => SetValue(OpenCommandProperty, value);
         }
 
-        public new string FileName
+        public string FileName
         {
             get => (string)GetValue(FileNameProperty);
             private set => SetValue(FileNamePropertyKey, value);

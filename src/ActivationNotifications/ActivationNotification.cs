@@ -224,7 +224,7 @@ namespace Quarefen.Notifications.ActivationNotifications
             {
                 notification.Extension = Path.GetExtension(notification.FullPath);                
 
-                notification.FileName =  Path.GetFileNameWithoutExtension(notification.FullPath);;
+                notification.FileName = Path.GetFileNameWithoutExtension(notification.FullPath);
 
 
                 var directoryPath = Path.GetDirectoryName(notification.FullPath);

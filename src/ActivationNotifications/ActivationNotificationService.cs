@@ -251,7 +251,7 @@ namespace Quarefen.Notifications.ActivationNotifications
             if (type == ActivationNotificationType.FileNeverOpenedNotification)
             {
                 activeNotification.Heading = QuareFen.Localization.Resources.SharedStrings.FileNeverOpenedNotificationHeading;
-                activeNotification.Message = string.Format(product.FileNeverOpenedMessageFormat(), product.Name); ;
+                activeNotification.Message = string.Format(product.FileNeverOpenedMessageFormat(), product.Name);
                 activeNotification.ButtonText = QuareFen.Localization.Resources.SharedStrings.FileNeverOpenedNotificationButtonText;
             }
             else if (type == ActivationNotificationType.FileNeverSavedNotification)
@@ -413,7 +413,7 @@ namespace Quarefen.Notifications.ActivationNotifications
 
         private void ScheduleCheck()
         {
-            System.Windows.Application.Current?.Dispatcher.BeginInvoke((Action)Check);
+            System.Windows.Application.Current?.Dispatcher.BeginInvoke(Check);
         }
 
         private void ActivationSettings_PropertiesChanged(IEnumerable<string> propertyNames)

@@ -32,13 +32,11 @@ namespace Quarefen.Notifications.Notifications
 
         private NotificationDetails TransformToNotificationDetails(Promotion promotion)
         {
-            var notificationDetails = new NotificationDetails(promotion.Payload.NotificationTitle,
+            return new NotificationDetails(promotion.Payload.NotificationTitle,
                 promotion.Payload.NotificationContent)
             {
                 ActionUrl = promotion.Payload?.ActionUrl
             };
-
-            return notificationDetails;
         }
 
         private ToastNotificationDetails TransformToToastNotificationDetails(Promotion promotion)

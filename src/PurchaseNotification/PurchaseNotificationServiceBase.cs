@@ -196,7 +196,7 @@ public abstract class PurchaseNotificationServiceBase :
 
     void NotificationTimer_Elapsed(object sender, ElapsedEventArgs e)
     {
-        System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+        System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
         {
             if (applicationMode.CanUpgrade && activeNotification == null)
             {
@@ -208,6 +208,6 @@ public abstract class PurchaseNotificationServiceBase :
                 var cartSettings = settingsRepository.Read<MSAppNS.MSConnect.Upgrade.IAbandonedPurchaseSettings>();
                 ga4Analytics.TrackPremiumHintShown(userFlowData, cartSettings.HasTrial);
             }
-        }));
+        });
     }
 }
